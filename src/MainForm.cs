@@ -31,8 +31,8 @@ namespace GarriRo
         string _lastWrittenHash = "";
         long _lastWrittenAt;
         /// <summary>
-        /// Texts sent by this machine that still wait for the server's "ok". Each "ok" dequeues the
-        /// oldest one, so order only matches if the server acknowledges pushes in send order.
+        /// Texts sent by this machine that still wait for the server's "ok". Each "ok" (or "err") dequeues
+        /// the oldest one, so order only matches if the server acknowledges pushes in send order.
         /// </summary>
         readonly Queue<string> _pendingTexts = new Queue<string>(); // 本机发出的，等服务器 ok
         System.Windows.Forms.Timer _pingTimer;
@@ -282,6 +282,8 @@ namespace GarriRo
             else if (type == "err")
             {
                 string msg = m.ContainsKey("msg") ? (Json.Str(m["msg"]) ?? "") : "";
+                // A refused push gets this instead of its "ok"; dropping its text keeps the next "ok" paired.
+                if (_pendingTexts.Count > 0) _pendingTexts.Dequeue();
                 _tray.ShowBalloonTip(4000, "G的剪贴板", "服务返回：" + msg, ToolTipIcon.Warning);
             }
         }

@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,6 +18,55 @@ namespace GarriRo.Tests
     /// Runs Program.Main on a UI thread of its own, with the config folder under a fresh temp folder
     /// (ApplicationData follows XDG_CONFIG_HOME under Mono).
     /// </summary>
+    /// <summary>The sync service stand-in (stubs/server) on a free loopback port.</summary>
+    public sealed class Server : IDisposable
+    {
+        public readonly string Url;
+        readonly Process _node;
+
+        public Server()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs/server/server.js"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            var psi = new ProcessStartInfo("node", "stubs/server/server.js") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["PORT"] = port.ToString();
+            _node = Process.Start(psi);
+            _node.StandardOutput.ReadLine(); // listening
+            Url = "ws://127.0.0.1:" + port + "/ws";
+        }
+
+        public void Dispose() { _node.Kill(); _node.WaitForExit(); }
+    }
+
+    /// <summary>A second link to the room of Program.Cfg, through the program's own WsClient.</summary>
+    public sealed class Peer : IDisposable
+    {
+        readonly WsClient _ws = new WsClient();
+        readonly BlockingCollection<Dictionary<string, object>> _got = new BlockingCollection<Dictionary<string, object>>();
+
+        public Peer()
+        {
+            string state = null;
+            _ws.OnState = s => state = s;
+            _ws.OnMessage = _got.Add;
+            _ws.Start();
+            App.Until(() => state == "online");
+        }
+
+        public void Push(string blob) { _ws.Send(new Dictionary<string, object> { { "type", "push" }, { "blob", blob } }); }
+
+        public Dictionary<string, object> Next(string type)
+        {
+            Dictionary<string, object> m;
+            do Assert.True(_got.TryTake(out m, 15000), "no " + type); while (Json.Str(m["type"]) != type);
+            return m;
+        }
+
+        public void Dispose() { _ws.Stop(); }
+    }
+
     public sealed class App : IDisposable
     {
         public readonly MainForm Main;
@@ -41,6 +95,8 @@ namespace GarriRo.Tests
 
         public T Ui<T>(Func<T> f) { return (T)Main.Invoke(f); }
         public void Ui(Action a) { Main.Invoke(a); }
+        public void Wait(Func<bool> cond) { Until(() => Ui(cond)); }
+        public void WaitOnline() { Wait(() => Field<string>("_state") == "online"); }
         public T Field<T>(string name) { return Field<T>(typeof(MainForm), Main, name); }
         public NotifyIcon Tray { get { return Field<NotifyIcon>("_tray"); } }
 

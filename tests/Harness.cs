@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -100,21 +101,43 @@ namespace GarriRo.Tests
         public T Field<T>(string name) { return Field<T>(typeof(MainForm), Main, name); }
         public NotifyIcon Tray { get { return Field<NotifyIcon>("_tray"); } }
 
-        /// <summary>Clicks the tray menu item whose text starts with this.</summary>
-        public void Click(string text)
+        /// <summary>The tray menu item whose text starts with this.</summary>
+        public ToolStripItem Item(string text)
         {
-            Ui(() =>
-            {
-                foreach (ToolStripItem it in Tray.ContextMenuStrip.Items)
-                    if (it.Text.StartsWith(text)) { it.PerformClick(); return; }
-                throw new ArgumentException(text);
-            });
+            foreach (ToolStripItem it in Tray.ContextMenuStrip.Items)
+                if (it.Text.StartsWith(text)) return it;
+            throw new ArgumentException(text);
         }
+        public void Click(string text) { Ui(() => Item(text).PerformClick()); }
+
+        /// <summary>Starts a on the UI thread, answers the modal box it opens and gives its caption.</summary>
+        public string Answer(Action a, DialogResult result)
+        {
+            Main.BeginInvoke(a);
+            Form box = null;
+            Until(() => (box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal))) != null);
+            Ui(() => box.DialogResult = result);
+            return box.Text;
+        }
+
+        public static T Find<T>(Control root, string text) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T && c.Text == text) return (T)c;
+                var inner = Find<T>(c, text);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        /// <summary>True once Program.Main has returned.</summary>
+        public bool Ended() { return _ui.Join(10000); }
 
         public void Dispose()
         {
-            try { Ui(() => Application.Exit()); } catch (ObjectDisposedException) { }
-            _ui.Join(10000);
+            try { Ui(() => Application.Exit()); } catch (InvalidOperationException) { }
+            Ended();
         }
 
         public static T Field<T>(Type t, object o, string name) { return (T)t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(o); }

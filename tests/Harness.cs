@@ -15,10 +15,6 @@ using Xunit;
 
 namespace GarriRo.Tests
 {
-    /// <summary>
-    /// Runs Program.Main on a UI thread of its own, with the config folder under a fresh temp folder
-    /// (ApplicationData follows XDG_CONFIG_HOME under Mono).
-    /// </summary>
     /// <summary>The sync service stand-in (stubs/server) on a free loopback port.</summary>
     public sealed class Server : IDisposable
     {
@@ -68,6 +64,10 @@ namespace GarriRo.Tests
         public void Dispose() { _ws.Stop(); }
     }
 
+    /// <summary>
+    /// Runs Program.Main on a UI thread of its own, with the config folder under a fresh temp folder
+    /// (ApplicationData follows XDG_CONFIG_HOME under Mono).
+    /// </summary>
     public sealed class App : IDisposable
     {
         public readonly MainForm Main;

@@ -52,7 +52,6 @@ namespace GarriRo
                     Report(ct, "connecting");
                     string url = Program.Cfg.Url + "?room=" + Crypto.RoomId(Program.Cfg.Secret) + "&dev=" + Uri.EscapeDataString(Program.Cfg.Device);
                     ws.ConnectAsync(new Uri(url), ct).Wait();
-                    if (ct.IsCancellationRequested) break;
                     _ws = ws;
                     Report(ct, "online");
                     Receive(ws, ct);
@@ -74,11 +73,11 @@ namespace GarriRo
                 if (r.MessageType == WebSocketMessageType.Close) return;
                 msg.Write(buf, 0, r.Count);
                 if (!r.EndOfMessage) continue;
-                string text = Encoding.UTF8.GetString(msg.ToArray());
+                byte[] whole = msg.ToArray();
                 msg.SetLength(0);
                 if (r.MessageType != WebSocketMessageType.Text) continue;
                 Dictionary<string, object> m = null;
-                try { m = Json.Parse(text) as Dictionary<string, object>; } catch (Exception) { }
+                try { m = Json.Parse(Encoding.UTF8.GetString(whole)) as Dictionary<string, object>; } catch (Exception) { }
                 if (m == null) MainForm.Dbg("ws: not a JSON object");
                 else if (OnMessage != null && !ct.IsCancellationRequested) OnMessage(m);
             }

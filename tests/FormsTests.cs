@@ -104,20 +104,22 @@ namespace GarriRo.Tests
         {
             using (var server = new Server())
             using (var app = new App(server.Url, "exit-pass"))
-            using (var peer = new Peer())
             {
                 Assert.Equal("关于 G的剪贴板", app.Answer(() => app.Item("ℹ 关于").PerformClick(), DialogResult.OK));
                 app.WaitOnline();
-                peer.Next("welcome");
+                using (var peer = new Peer()) // joins after the program, so the next "online" is the one its exit sends
+                {
+                    peer.Next("welcome");
 
-                app.Ui(() => app.Main.Close());
-                Assert.False(app.Ui(() => app.Main.IsDisposed || app.Main.Visible));
-                Assert.True(app.Ui(() => app.Tray.Visible));
+                    app.Ui(() => app.Main.Close());
+                    Assert.False(app.Ui(() => app.Main.IsDisposed || app.Main.Visible));
+                    Assert.True(app.Ui(() => app.Tray.Visible));
 
-                app.Click("❌ 退出");
-                Assert.True(app.Ended());
-                Assert.False(app.Tray.Visible);
-                Assert.Single((List<object>)peer.Next("online")["names"]);
+                    app.Click("❌ 退出");
+                    Assert.True(app.Ended());
+                    Assert.False(app.Tray.Visible);
+                    Assert.Single((List<object>)peer.Next("online")["names"]);
+                }
             }
         }
     }

@@ -23,6 +23,8 @@ namespace GarriRo
         static extern bool AddClipboardFormatListener(IntPtr hWnd);
         [DllImport("user32.dll")]
         static extern bool RemoveClipboardFormatListener(IntPtr hWnd);
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
 
         NotifyIcon _tray;
         WsClient _ws;
@@ -160,7 +162,9 @@ namespace GarriRo
                     // a later "ok" from being paired with the wrong text.
                     if (s != "online") _pendingTexts.Clear();
                     Color c = s == "online" ? Color.Green : s == "connecting" ? Color.DarkOrange : Color.DimGray;
+                    var old = _tray.Icon;
                     _tray.Icon = MakeIcon(c);
+                    old.Dispose();
                     UpdateTrayText();
                     if (s == "online") _tray.ShowBalloonTip(2000, "G的剪贴板", "已连接同步服务", ToolTipIcon.Info);
                     if (_histForm != null && !_histForm.IsDisposed) _histForm.SetState(StateText());
@@ -381,9 +385,10 @@ namespace GarriRo
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (var b = new SolidBrush(c)) g.FillRectangle(b, 2, 1, 10, 13);
                 using (var p = new Pen(Color.White, 1.4f)) { g.DrawLine(p, 4, 4, 10, 4); g.DrawLine(p, 4, 7, 10, 7); g.DrawLine(p, 4, 10, 8, 10); }
-                // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not take
-                // ownership of, so each state change leaves one handle behind.
-                return Icon.FromHandle(bmp.GetHicon());
+                // Icon.FromHandle does not take ownership of the GetHicon handle, so the icon is
+                // cloned into one that owns its own and the original handle is destroyed.
+                IntPtr h = bmp.GetHicon();
+                using (var tmp = Icon.FromHandle(h)) { var ic = (Icon)tmp.Clone(); DestroyIcon(h); return ic; }
             }
         }
 

@@ -1,4 +1,4 @@
-/* Stand-in for Windows' user32.dll clipboard-listener calls, which Linux doesn't have.
+/* Stand-in for Windows' user32.dll clipboard-listener calls and DestroyIcon, which Linux doesn't have.
  * Mono resolves [DllImport("user32.dll")] to libuser32.so beside GarriRo.exe. A clipboard change
  * (CLIPBOARD owner change, seen through XFixes) is posted to the window as a _SWF_PostMessageAtom
  * ClientMessage, which Mono's X11 driver hands to the form's WndProc as WM_CLIPBOARDUPDATE. */
@@ -6,6 +6,9 @@
 #include <X11/extensions/Xfixes.h>
 #include <pthread.h>
 #include <stdint.h>
+
+/* Under Mono an icon handle (Bitmap.GetHicon) is a libgdiplus image. */
+extern int GdipDisposeImage(void *image);
 
 #define WM_CLIPBOARDUPDATE 0x031D
 
@@ -56,4 +59,9 @@ int RemoveClipboardFormatListener(void *hwnd)
 {
     if (target == (Window)(uintptr_t)hwnd) target = 0;
     return 1;
+}
+
+int DestroyIcon(void *icon)
+{
+    return GdipDisposeImage(icon) == 0;
 }

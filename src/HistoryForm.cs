@@ -121,7 +121,7 @@ namespace GarriRo
             // selected entries whatever the current filter is.
             foreach (ListViewItem it in _lv.SelectedItems) list.Add(it.Tag as ClipItem);
             if (list.Count == 0) return;
-            HistoryStore.RemoveAt(list);
+            HistoryStore.Remove(list);
             Reload();
         }
     }

@@ -67,7 +67,7 @@ namespace GarriRo
             return max;
         }
 
-        public static void RemoveAt(List<ClipItem> list)
+        public static void Remove(List<ClipItem> list)
         {
             _items.RemoveAll(x => list.Exists(y => y != null && y.Id == x.Id));
             Save();

@@ -99,9 +99,9 @@ namespace GarriRo
             m.Items.Add(new ToolStripSeparator());
             var push = new ToolStripMenuItem("推送本机剪贴板"); push.Click += (s, e) => PushClipboard(true); m.Items.Add(push);
             m.Items.Add(new ToolStripSeparator());
-            var miAuto = new ToolStripMenuItem("自动推送本机复制"); miAuto.Checked = Program.Cfg.AutoSend;
-            miAuto.Click += (s, e) => { Program.Cfg.AutoSend = !Program.Cfg.AutoSend; miAuto.Checked = Program.Cfg.AutoSend; Program.Cfg.Save(); };
-            m.Items.Add(miAuto);
+            var miAutoSend = new ToolStripMenuItem("自动推送本机复制"); miAutoSend.Checked = Program.Cfg.AutoSend;
+            miAutoSend.Click += (s, e) => { Program.Cfg.AutoSend = !Program.Cfg.AutoSend; miAutoSend.Checked = Program.Cfg.AutoSend; Program.Cfg.Save(); };
+            m.Items.Add(miAutoSend);
             var miNotify = new ToolStripMenuItem("收到时气泡提醒"); miNotify.Checked = Program.Cfg.Notify;
             miNotify.Click += (s, e) => { Program.Cfg.Notify = !Program.Cfg.Notify; miNotify.Checked = Program.Cfg.Notify; Program.Cfg.Save(); };
             m.Items.Add(miNotify);

@@ -47,7 +47,7 @@ namespace GarriRo
     public class SettingsForm : Form
     {
         private TextBox _url, _secret, _device;
-        private CheckBox _auto, _notify, _send;
+        private CheckBox _autoStart, _notify, _autoSend;
 
         public SettingsForm()
         {
@@ -99,9 +99,9 @@ namespace GarriRo
             var lbl3 = new Label { Text = "本机名称", Left = 18, Top = 86, Width = 90 };
             _device = new TextBox { Left = 112, Top = 83, Width = 200, Text = Program.Cfg.Device };
 
-            _send = new CheckBox { Text = "自动推送本机复制（推荐）", Left = 112, Top = 118, Width = 260, Checked = Program.Cfg.AutoSend };
+            _autoSend = new CheckBox { Text = "自动推送本机复制（推荐）", Left = 112, Top = 118, Width = 260, Checked = Program.Cfg.AutoSend };
             _notify = new CheckBox { Text = "收到新内容时气泡提醒", Left = 112, Top = 144, Width = 260, Checked = Program.Cfg.Notify };
-            _auto = new CheckBox { Text = "开机自启", Left = 112, Top = 170, Width = 260, Checked = Program.Cfg.AutoStart };
+            _autoStart = new CheckBox { Text = "开机自启", Left = 112, Top = 170, Width = 260, Checked = Program.Cfg.AutoStart };
 
             var tip = new Label
             {
@@ -128,9 +128,9 @@ namespace GarriRo
                 // An empty or whitespace-only device name falls back to the machine name, so the
                 // saved name is never blank.
                 Program.Cfg.Device = _device.Text.Trim().Length > 0 ? _device.Text.Trim() : Environment.MachineName;
-                Program.Cfg.AutoSend = _send.Checked;
+                Program.Cfg.AutoSend = _autoSend.Checked;
                 Program.Cfg.Notify = _notify.Checked;
-                Program.Cfg.AutoStart = _auto.Checked;
+                Program.Cfg.AutoStart = _autoStart.Checked;
                 Program.Cfg.Save();
                 MainForm.SetAutoStart(Program.Cfg.AutoStart);
                 // Runs only after the new secret is saved, so the reconnect that follows joins the
@@ -144,7 +144,7 @@ namespace GarriRo
             Controls.Add(lbl1); Controls.Add(_url);
             Controls.Add(lbl2); Controls.Add(_secret); Controls.Add(gen); Controls.Add(show);
             Controls.Add(lbl3); Controls.Add(_device);
-            Controls.Add(_send); Controls.Add(_notify); Controls.Add(_auto);
+            Controls.Add(_autoSend); Controls.Add(_notify); Controls.Add(_autoStart);
             Controls.Add(tip);
             Controls.Add(ok); Controls.Add(cancel);
             AcceptButton = ok;

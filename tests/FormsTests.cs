@@ -92,7 +92,7 @@ namespace GarriRo.Tests
 
                 app.Click("⚙ 设置…");
                 var form = app.Ui(() => Application.OpenForms.OfType<SettingsForm>().Single());
-                app.Ui(() => { Field<CheckBox>(form, "_auto").Checked = true; App.Find<Button>(form, "保存并重连").PerformClick(); });
+                app.Ui(() => { Field<CheckBox>(form, "_autoStart").Checked = true; App.Find<Button>(form, "保存并重连").PerformClick(); });
                 Assert.Equal(quoted, run());
                 app.Click("开机自启");
                 Assert.Null(run());

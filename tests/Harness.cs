@@ -85,6 +85,9 @@ namespace GarriRo.Tests
         public App(string url, string secret)
         {
             Reset(url, secret);
+            // Derives the key up front: deriving takes over a second under Mono, and on the first copy it would
+            // hold the UI thread past the 1500 ms guard, so the copy's repeated update messages would push again.
+            Crypto.Encrypt(secret, "", 0, "");
             _ui = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
             _ui.IsBackground = true; // a hung loop must not keep the test host alive
             _ui.SetApartmentState(ApartmentState.STA);
